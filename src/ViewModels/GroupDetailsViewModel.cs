@@ -202,7 +202,7 @@ public sealed class GroupDetailsViewModel : ViewModelBase
         StatusMessage = "Loading nested groups...";
         try
         {
-            var groups = await _activeDirectoryService.LoadNestedGroupsAsync(Group.DistinguishedName, _domain);
+            var groups = await _activeDirectoryService.LoadNestedGroupsAsync(Group.DistinguishedName, _domain, CancellationToken.None);
             NestedGroups.Clear();
             foreach (var nestedGroup in groups)
             {
@@ -237,7 +237,7 @@ public sealed class GroupDetailsViewModel : ViewModelBase
             return;
         }
 
-        await RunActionAsync("Adding member...", () => _activeDirectoryService.AddGroupMemberAsync(Group.DistinguishedName, member.DistinguishedName, _domain));
+        await RunActionAsync("Adding member...", () => _activeDirectoryService.AddGroupMemberAsync(Group.DistinguishedName, member.DistinguishedName, _domain, CancellationToken.None));
     }
 
     private async Task RemoveMemberAsync(DirectoryMemberResult? member)
@@ -256,7 +256,7 @@ public sealed class GroupDetailsViewModel : ViewModelBase
         }
 
         // The lambda captures member and reads Group only when RunActionAsync invokes it.
-        await RunActionAsync("Removing member...", () => _activeDirectoryService.RemoveGroupMemberAsync(Group.DistinguishedName, member.DistinguishedName, _domain));
+        await RunActionAsync("Removing member...", () => _activeDirectoryService.RemoveGroupMemberAsync(Group.DistinguishedName, member.DistinguishedName, _domain, CancellationToken.None));
     }
 
     private async Task MoveToOuAsync()
@@ -273,7 +273,7 @@ public sealed class GroupDetailsViewModel : ViewModelBase
             return;
         }
 
-        await RunActionAsync("Moving group...", () => _activeDirectoryService.MoveObjectAsync(Group.DistinguishedName, targetOu.DistinguishedName, _domain));
+        await RunActionAsync("Moving group...", () => _activeDirectoryService.MoveObjectAsync(Group.DistinguishedName, targetOu.DistinguishedName, _domain, CancellationToken.None));
     }
 
     /// <summary>
