@@ -76,6 +76,19 @@ public sealed class RemoteComputerTests
     }
 
     [Fact]
+    public void Refreshing_storage_reads_the_disks_alone()
+    {
+        var viewModel = CreateViewModel(new FakeComputerManagementService());
+
+        // The double answers at once, so the command has finished when Execute returns.
+        viewModel.RefreshStorageCommand.Execute(null);
+
+        Assert.Equal("D:", Assert.Single(viewModel.Disks).DeviceId);
+        Assert.Equal("Storage loaded.", viewModel.StatusMessage);
+        Assert.Empty(viewModel.HardwareSystemFields);
+    }
+
+    [Fact]
     public async Task Uninstall_and_repair_without_a_command_fail_without_a_remote_call()
     {
         var service = new ComputerManagementService(new LoggingService());

@@ -73,7 +73,7 @@ public sealed class ComputerWmiActionsViewModel : ViewModelBase
         // cancels any operation still running. All refresh commands are disabled while IsLoading
         // is true.
         RefreshOverviewCommand = new AsyncRelayCommand(() => RefreshOverviewAsync(CreateOperationToken()), () => !IsLoading);
-        RefreshStorageCommand = new AsyncRelayCommand(() => RefreshHardwareAsync(CreateOperationToken()), () => !IsLoading);
+        RefreshStorageCommand = new AsyncRelayCommand(() => RefreshStorageAsync(CreateOperationToken()), () => !IsLoading);
         RefreshProfilesCommand = new AsyncRelayCommand(() => RefreshProfilesAsync(CreateOperationToken()), () => !IsLoading);
         RefreshSoftwareCommand = new AsyncRelayCommand(() => RefreshSoftwareAsync(CreateOperationToken()), () => !IsLoading);
         RefreshServicesCommand = new AsyncRelayCommand(() => RefreshServicesAsync(CreateOperationToken()), () => !IsLoading);
