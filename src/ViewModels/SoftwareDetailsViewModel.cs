@@ -40,8 +40,12 @@ public sealed class SoftwareDetailsViewModel : ViewModelBase
         _logger = logger;
         _confirmationService = confirmationService;
         CopyFieldCommand = new RelayCommand(parameter => CopyField(parameter as DetailFieldViewModel));
-        UninstallCommand = new AsyncRelayCommand(UninstallAsync, () => Software.CanUninstall && !IsLoading);
-        RepairCommand = new AsyncRelayCommand(RepairAsync, () => Software.CanRepair && !IsLoading);
+        UninstallCommand = new AsyncRelayCommand(
+            () => RunConfirmedAsync("Uninstall software remotely", Software.SafeUninstallCommand, "Starting uninstall command...", token => _computerManagementService.UninstallSoftwareAsync(_computerName, Software, token)),
+            () => Software.CanUninstall && !IsLoading);
+        RepairCommand = new AsyncRelayCommand(
+            () => RunConfirmedAsync("Repair software remotely", Software.RepairCommand, "Starting repair command...", token => _computerManagementService.RepairSoftwareAsync(_computerName, Software, token)),
+            () => Software.CanRepair && !IsLoading);
         LoadFields();
     }
 
@@ -108,35 +112,18 @@ public sealed class SoftwareDetailsViewModel : ViewModelBase
             : "Nothing was copied.";
     }
 
-    private async Task UninstallAsync()
+    /// <summary>
+    /// The dialog shows the command that will run, as the computer screen's uninstall and repair do.
+    /// Declining returns before any remote call.
+    /// </summary>
+    private async Task RunConfirmedAsync(string action, string command, string workingMessage, Func<CancellationToken, Task<RemoteActionResult>> operation)
     {
-        // The dialog shows the command that will run, as the computer screen's uninstall does.
-        var confirmed = _confirmationService.Confirm(
-            "Uninstall software remotely",
-            Software.DisplayName,
-            _computerDistinguishedName,
-            "Computer: " + _computerName + "\nCommand: " + Software.SafeUninstallCommand);
-        if (!confirmed)
+        if (!_confirmationService.Confirm(action, Software.DisplayName, _computerDistinguishedName, "Computer: " + _computerName + "\nCommand: " + command))
         {
             return;
         }
 
-        await RunActionAsync("Starting uninstall command...", token => _computerManagementService.UninstallSoftwareAsync(_computerName, Software, token));
-    }
-
-    private async Task RepairAsync()
-    {
-        var confirmed = _confirmationService.Confirm(
-            "Repair software remotely",
-            Software.DisplayName,
-            _computerDistinguishedName,
-            "Computer: " + _computerName + "\nCommand: " + Software.RepairCommand);
-        if (!confirmed)
-        {
-            return;
-        }
-
-        await RunActionAsync("Starting repair command...", token => _computerManagementService.RepairSoftwareAsync(_computerName, Software, token));
+        await RunActionAsync(workingMessage, operation);
     }
 
     /// <summary>
