@@ -59,6 +59,7 @@ public sealed class DirectoryRuleTests
         Assert.Equal("DC=corp", DistinguishedNameHelper.GetParentDistinguishedName(@"CN=Back\\,DC=corp"));
         Assert.Equal(string.Empty, DistinguishedNameHelper.GetParentDistinguishedName("DC=example"));
         Assert.Equal(string.Empty, DistinguishedNameHelper.GetLeafName(""));
+        Assert.Equal(@"CN=Smith\, Ann,OU=Leavers,DC=corp,DC=example", DistinguishedNameHelper.GetMovedDistinguishedName(dn, "OU=Leavers,DC=corp,DC=example"));
     }
 
     [Fact]
@@ -109,7 +110,7 @@ public sealed class DirectoryRuleTests
         var none = LastLogonEvidenceHelper.SelectNewest([new("DC1", null, null)]);
         Assert.Null(none.LastLogon);
         Assert.Equal(string.Empty, none.DomainController);
-        Assert.EndsWith("No domain controller reported a lastLogon time.", none.Note);
+        Assert.Equal("Checked 1 domain controller(s).", none.Note);
     }
 
     [Fact]
@@ -117,8 +118,8 @@ public sealed class DirectoryRuleTests
     {
         static string Values(IReadOnlyList<DashboardMetric> metrics) => string.Join(",", metrics.Select(metric => metric.Label + "=" + metric.Value));
 
-        Assert.Equal("Shown=0,Enabled=0,Disabled=0,Locked out=0", Values(DashboardMetricHelper.ForUsers([])));
-        Assert.Equal("Shown=3,Enabled=1,Disabled=1,Locked out=1", Values(DashboardMetricHelper.ForUsers([new() { IsEnabled = true }, new() { IsEnabled = false, LockedOut = true }, new()])));
+        Assert.Equal("Shown=0,Enabled=0,Disabled=0", Values(DashboardMetricHelper.ForUsers([])));
+        Assert.Equal("Shown=3,Enabled=1,Disabled=1", Values(DashboardMetricHelper.ForUsers([new() { IsEnabled = true }, new() { IsEnabled = false }, new()])));
         Assert.Equal("Shown=2,Enabled=2,Disabled=0,Servers=1", Values(DashboardMetricHelper.ForComputers([new() { IsEnabled = true, OperatingSystem = "Windows Server 2022" }, new() { IsEnabled = true, OperatingSystem = "Windows 11" }])));
         Assert.Equal("Shown=2,Security=1,Distribution=1", Values(DashboardMetricHelper.ForGroups([new() { GroupType = unchecked((int)0x80000002) }, new() { GroupType = 8 }])));
         Assert.Equal("Shown=4,Enabled=1,Partly disabled=2,All disabled=1", Values(DashboardMetricHelper.ForGpos([new() { Flags = 0 }, new() { Flags = 1 }, new() { Flags = 2 }, new() { Flags = 3 }])));

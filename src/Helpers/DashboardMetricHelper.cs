@@ -15,8 +15,7 @@ public static class DashboardMetricHelper
         [
             Metric("Shown", rows.Count),
             Metric("Enabled", rows.Count(user => user.IsEnabled == true)),
-            Metric("Disabled", rows.Count(user => user.IsEnabled == false)),
-            Metric("Locked out", rows.Count(user => user.LockedOut))
+            Metric("Disabled", rows.Count(user => user.IsEnabled == false))
         ];
     }
 

@@ -49,6 +49,18 @@ public static class DistinguishedNameHelper
         return Unescape(value.Trim());
     }
 
+    /// <summary>
+    /// The DN an object takes when moved: its own first part, unchanged, under the target. For
+    /// example, "CN=Smith\, Ann,OU=Staff,DC=corp" moved to "OU=Leavers,DC=corp" gives
+    /// "CN=Smith\, Ann,OU=Leavers,DC=corp".
+    /// </summary>
+    public static string GetMovedDistinguishedName(string distinguishedName, string targetDistinguishedName)
+    {
+        var separator = FindFirstSeparator(distinguishedName);
+        var firstPart = separator < 0 ? distinguishedName : distinguishedName[..separator];
+        return $"{firstPart.Trim()},{targetDistinguishedName}";
+    }
+
     private static int FindFirstSeparator(string distinguishedName)
     {
         for (var index = 0; index < distinguishedName.Length; index++)

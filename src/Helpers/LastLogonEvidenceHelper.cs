@@ -34,11 +34,6 @@ public static class LastLogonEvidenceHelper
         }
 
         note += ".";
-        if (newest is null)
-        {
-            note += " No domain controller reported a lastLogon time.";
-        }
-
         return new LastLogonEvidence
         {
             LastLogon = newest?.LastLogon,

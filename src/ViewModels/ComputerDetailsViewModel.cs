@@ -249,7 +249,12 @@ public sealed class ComputerDetailsViewModel : ViewModelBase
             return;
         }
 
-        await RunActionAsync("Moving computer...", () => _activeDirectoryService.MoveObjectAsync(Computer.DistinguishedName, targetOu.DistinguishedName, _domain, CancellationToken.None));
+        await RunActionAsync("Moving computer...", async () =>
+        {
+            await _activeDirectoryService.MoveObjectAsync(Computer.DistinguishedName, targetOu.DistinguishedName, _domain, CancellationToken.None);
+            // The reload looks the computer up by DN, so it must use the moved one.
+            Computer.DistinguishedName = DistinguishedNameHelper.GetMovedDistinguishedName(Computer.DistinguishedName, targetOu.DistinguishedName);
+        });
     }
 
     /// <summary>

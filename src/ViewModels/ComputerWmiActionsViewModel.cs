@@ -425,7 +425,7 @@ public sealed class ComputerWmiActionsViewModel : ViewModelBase
             return;
         }
 
-        await RunActionAsync(action + "ing service...", token => _computerManagementService.InvokeServiceActionAsync(ComputerName, service.Name, action, token));
+        await RunActionAsync((action == "Stop" ? "Stopp" : action) + "ing service...", token => _computerManagementService.InvokeServiceActionAsync(ComputerName, service.Name, action, token));
         // Runs after the action whatever its outcome, because RunActionAsync never rethrows. The
         // list then shows the service states reported after the action.
         await RefreshServicesAsync(CreateOperationToken());

@@ -273,7 +273,12 @@ public sealed class GroupDetailsViewModel : ViewModelBase
             return;
         }
 
-        await RunActionAsync("Moving group...", () => _activeDirectoryService.MoveObjectAsync(Group.DistinguishedName, targetOu.DistinguishedName, _domain, CancellationToken.None));
+        await RunActionAsync("Moving group...", async () =>
+        {
+            await _activeDirectoryService.MoveObjectAsync(Group.DistinguishedName, targetOu.DistinguishedName, _domain, CancellationToken.None);
+            // The reload looks the group up by DN, so it must use the moved one.
+            Group.DistinguishedName = DistinguishedNameHelper.GetMovedDistinguishedName(Group.DistinguishedName, targetOu.DistinguishedName);
+        });
     }
 
     /// <summary>

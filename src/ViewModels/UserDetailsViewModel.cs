@@ -353,7 +353,12 @@ public sealed class UserDetailsViewModel : ViewModelBase
 
         await RunActionAsync(
             "Moving user...",
-            () => _activeDirectoryService.MoveObjectAsync(User.DistinguishedName, targetOu.DistinguishedName, _domain, CancellationToken.None));
+            async () =>
+            {
+                await _activeDirectoryService.MoveObjectAsync(User.DistinguishedName, targetOu.DistinguishedName, _domain, CancellationToken.None).ConfigureAwait(true);
+                // The reload looks the user up by DN, so it must use the moved one.
+                User.DistinguishedName = DistinguishedNameHelper.GetMovedDistinguishedName(User.DistinguishedName, targetOu.DistinguishedName);
+            });
     }
 
     /// <summary>
