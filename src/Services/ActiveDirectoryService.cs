@@ -10,6 +10,8 @@
  */
 using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Security.AccessControl;
@@ -869,8 +871,17 @@ public sealed partial class ActiveDirectoryService
         {
             // The ADSI SetPassword call is sent to the server when invoked, not held for
             // CommitChanges; only the pwdLastSet change below waits for the commit. If the commit
-            // then fails, the new password is already in place.
-            entry.Invoke("SetPassword", temporaryPassword);
+            // then fails, the new password is already in place. Invoke wraps a rejection in
+            // TargetInvocationException, so its inner exception is rethrown for the filter in
+            // UpdateEntryAsync.
+            try
+            {
+                entry.Invoke("SetPassword", temporaryPassword);
+            }
+            catch (TargetInvocationException ex) when (ex.InnerException is not null)
+            {
+                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+            }
             if (forceChangeAtNextLogon)
             {
                 entry.Properties["pwdLastSet"].Value = 0;
@@ -1843,7 +1854,7 @@ public sealed partial class ActiveDirectoryService
     /// Fills the WMI filter fields of a GPO in place. The raw gPCWQLFilter value is parsed first;
     /// when it holds no filter ID, only WmiFilterId is set and nothing is looked up. Every failure
     /// path leaves WmiFilterName set to the braced ID so the view still shows which filter is
-    /// linked.
+    /// linked; a cancellation is not caught.
     /// </summary>
     private void ResolveGpoWmiFilter(DomainConnectionInfo domain, AdGpoResult gpo, CancellationToken cancellationToken)
     {
@@ -1887,7 +1898,7 @@ public sealed partial class ActiveDirectoryService
             _logger.Warning($"Could not resolve WMI filter for GPO {gpo.DistinguishedName}: {ex.FriendlyMessage}");
             gpo.WmiFilterName = link.FilterIdWithBraces;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.Warning($"Could not resolve WMI filter for GPO {gpo.DistinguishedName}: {ex.Message}");
             gpo.WmiFilterName = link.FilterIdWithBraces;

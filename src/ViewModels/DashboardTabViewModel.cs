@@ -168,6 +168,8 @@ public abstract class DashboardTabViewModel<T> : ViewModelBase, IDashboardTabVie
         Results.Clear();
         RefreshResultMetrics();
         StatusMessage = "Searching " + GetResultLabel() + "...";
+        // Taken before the query, so a domain switched while it runs does not claim these results.
+        var domainKey = DomainKey;
 
         try
         {
@@ -179,7 +181,7 @@ public abstract class DashboardTabViewModel<T> : ViewModelBase, IDashboardTabVie
             // A successful search also counts as the tab's load. A later EnsureLoadedAsync for the
             // same domain therefore keeps these results instead of replacing them.
             _hasLoaded = true;
-            _loadedDomainKey = DomainKey;
+            _loadedDomainKey = domainKey;
             RefreshResultMetrics();
             ExportCommand.RaiseCanExecuteChanged();
             StatusMessage = Results.Count == 0
@@ -224,6 +226,7 @@ public abstract class DashboardTabViewModel<T> : ViewModelBase, IDashboardTabVie
         Results.Clear();
         RefreshResultMetrics();
         StatusMessage = "Loading first " + Settings.SearchResultLimit + " " + GetResultLabel() + "...";
+        var domainKey = DomainKey;
 
         try
         {
@@ -234,7 +237,7 @@ public abstract class DashboardTabViewModel<T> : ViewModelBase, IDashboardTabVie
             }
 
             _hasLoaded = true;
-            _loadedDomainKey = DomainKey;
+            _loadedDomainKey = domainKey;
             RefreshResultMetrics();
             ExportCommand.RaiseCanExecuteChanged();
             StatusMessage = Results.Count == 0

@@ -88,6 +88,8 @@ public sealed class OuTabViewModel : ViewModelBase, IDashboardTabViewModel
 
         IsLoading = true;
         StatusMessage = "Loading OU tree...";
+        // Taken before the load, so a domain switched while it runs does not claim this tree.
+        var domainKey = DomainKey;
         try
         {
             var nodes = await _activeDirectoryService.LoadDirectoryContainerTreeAsync(Domain, CancellationToken.None);
@@ -98,7 +100,7 @@ public sealed class OuTabViewModel : ViewModelBase, IDashboardTabViewModel
             }
 
             _hasLoaded = true;
-            _loadedDomainKey = DomainKey;
+            _loadedDomainKey = domainKey;
             StatusMessage = $"Loaded {CountNodes(Nodes)} container(s).";
         }
         catch (AdOperationException ex)

@@ -289,18 +289,25 @@ public sealed class UserDetailsViewModel : ViewModelBase
             return;
         }
 
+        // Set only when the directory call returns, because RunActionAsync shows a failure in the
+        // status instead of throwing it.
+        var passwordSet = false;
         await RunActionAsync(
             "Resetting password...",
-            () => _activeDirectoryService.ResetUserPasswordAsync(
-                User.DistinguishedName,
-                request.TemporaryPassword,
-                request.ForceChangeAtNextLogon,
-                _domain,
-                CancellationToken.None));
+            async () =>
+            {
+                await _activeDirectoryService.ResetUserPasswordAsync(
+                    User.DistinguishedName,
+                    request.TemporaryPassword,
+                    request.ForceChangeAtNextLogon,
+                    _domain,
+                    CancellationToken.None).ConfigureAwait(true);
+                passwordSet = true;
+            });
 
-        // Only a generated password is shown back, so the operator can read or copy it; a password
-        // the operator typed is not shown again.
-        if (request.WasGenerated)
+        // Only a generated password that was set is shown back, so the operator can read or copy
+        // it; a password the operator typed is not shown again.
+        if (request.WasGenerated && passwordSet)
         {
             var window = new TemporaryPasswordWindow(User.DisplayName, request.TemporaryPassword, _clipboardService);
             window.ShowDialog();
