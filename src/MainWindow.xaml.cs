@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         var confirmationService = new ConfirmationService();
         var passwordResetDialogService = new PasswordResetDialogService();
         var ouPickerService = new OuPickerService(adService, logger);
-        var groupPickerService = new DirectoryObjectPickerService(adService, initialSettings, logger);
+        var directoryObjectPickerService = new DirectoryObjectPickerService(adService, initialSettings, logger);
         var gpmcLauncherService = new GpmcLauncherService(logger);
         var computerManagementService = new ComputerManagementService(logger);
         _viewModel = new MainViewModel(
@@ -34,7 +34,7 @@ public partial class MainWindow : Window
             confirmationService,
             passwordResetDialogService,
             ouPickerService,
-            groupPickerService,
+            directoryObjectPickerService,
             gpmcLauncherService,
             computerManagementService);
         DataContext = _viewModel;
