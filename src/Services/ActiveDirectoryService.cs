@@ -1095,7 +1095,6 @@ public sealed partial class ActiveDirectoryService
             var count = 0;
             foreach (SearchResult result in results)
             {
-                _ = result;
                 cancellationToken.ThrowIfCancellationRequested();
                 count++;
             }
@@ -2081,7 +2080,6 @@ public sealed partial class ActiveDirectoryService
         // Each token is lowercased before comparing, so "Laptop" and "LAPTOP" are both skipped.
         var candidates = UsernameTokenPattern()
             .Matches(description)
-            .Cast<System.Text.RegularExpressions.Match>()
             .Select(match => match.Value)
             .Where(value => !CommonDescriptionWords().Contains(value.ToLowerInvariant()));
 

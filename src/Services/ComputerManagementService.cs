@@ -90,8 +90,7 @@ public sealed class ComputerManagementService : IComputerManagementService
         // The service name is matched case-insensitively; if it is absent the registry check
         // receives an empty string.
         var intuneService = services.FirstOrDefault(service => string.Equals(service.Name, "IntuneManagementExtension", StringComparison.OrdinalIgnoreCase));
-        var info = await _remoteRegistryService.GetDeviceManagementInfoAsync(computerName, intuneService?.State ?? string.Empty, cancellationToken);
-        return info;
+        return await _remoteRegistryService.GetDeviceManagementInfoAsync(computerName, intuneService?.State ?? string.Empty, cancellationToken);
     }
 
     public Task<WmiHardwareInfo> GetHardwareAsync(string computerName, CancellationToken cancellationToken)

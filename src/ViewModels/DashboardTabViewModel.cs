@@ -148,11 +148,9 @@ public abstract class DashboardTabViewModel<T> : ViewModelBase, IDashboardTabVie
 
     public async Task SearchAsync()
     {
-        // The literal 2 in this message mirrors the minimum length checked in CanSearch, so the
-        // two must be changed together.
         if (!CanSearch())
         {
-            StatusMessage = $"Enter at least {2} characters and confirm the domain is connected.";
+            StatusMessage = $"Enter at least {MainViewModel.MinimumSearchCharacters} characters and confirm the domain is connected.";
             return;
         }
 
@@ -360,7 +358,7 @@ public abstract class DashboardTabViewModel<T> : ViewModelBase, IDashboardTabVie
 
     private bool CanSearch()
     {
-        return Domain.IsConnected && !IsSearching && SearchText.Trim().Length >= 2;
+        return Domain.IsConnected && !IsSearching && SearchText.Trim().Length >= MainViewModel.MinimumSearchCharacters;
     }
 
     /// <summary>
